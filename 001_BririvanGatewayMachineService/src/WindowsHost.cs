@@ -9,7 +9,7 @@ using Bririvan.GatewayUpdateGuardian;
 
 namespace Bririvan.GatewayMachineService {
     sealed class WindowsHost : IUpdateHost {
-        readonly Identity identity;
+        readonly MachineIdentity identity;
         readonly string program;
         readonly string service;
         readonly string update;
@@ -21,14 +21,14 @@ namespace Bririvan.GatewayMachineService {
         internal readonly string JournalPath;
         DateTime nextQueue;
 
-        internal WindowsHost(Identity identity, TrustResources trust) {
+        internal WindowsHost(MachineIdentity identity, TrustResources trust) {
             this.identity = identity; pin = trust.Pin;
             feed = new FeedClient(identity, trust.KeyXml);
 
             // Fixed install root; InstalledVersion accepts a registry entry only when its
             // InstallDir equals this path.
-            program = @"C:\Bririvan Mastersoftware\" + identity.ProductName;
-            service = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Bririvan", identity.ServiceName);
+            program = @"C:\Bririvan Mastersoftware\" + identity.Product;
+            service = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Bririvan", identity.Service);
             string runtime = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Bririvan");
             string data = System.IO.Path.Combine(runtime, identity.DataName);
             update = System.IO.Path.Combine(data, "Update");
@@ -131,7 +131,7 @@ namespace Bririvan.GatewayMachineService {
             package.Validate(); string path = System.IO.Path.Combine(update, package.File);
             string suffix = rollback ? "rollback" : "update", arguments = rollback ? "/S /MACHINEROLLBACK" : "/S /MACHINEUPDATE";
             using (var installer = VerifyInstaller(package, path))
-            using (var launch = JobProcessGroup.Launch(path, arguments, @"Local\" + identity.ServiceName + "-" + transactionId + "-" + suffix, true, true)) {
+            using (var launch = JobProcessGroup.Launch(path, arguments, @"Local\" + identity.Service + "-" + transactionId + "-" + suffix, true, true)) {
                 // The installer's whole job group gets 10 minutes; if terminated processes do not
                 // exit within 10 more seconds, the process state is reported as unsafe.
                 if (!launch.Group.WaitForEmpty(TimeSpan.FromMinutes(10))) { launch.Group.TerminateAll(124); if (!launch.Group.WaitForEmpty(TimeSpan.FromSeconds(10))) throw new UnsafeProcessStateException("machine-installer-job-did-not-quiesce"); throw new IOException("Verified machine installer exceeded its time limit."); }
@@ -142,7 +142,7 @@ namespace Bririvan.GatewayMachineService {
             }
         }
         public MaintenanceStatus Maintenance(Journal journal) {
-            string installed = System.IO.Path.Combine(service, identity.ServiceName + ".exe"), replacement = installed + ".next";
+            string installed = System.IO.Path.Combine(service, identity.Service + ".exe"), replacement = installed + ".next";
             MaintenanceRecord record = null;
             if (File.Exists(maintenancePath)) {
                 ProtectedPath.VerifyFile(maintenancePath);
@@ -191,7 +191,7 @@ namespace Bririvan.GatewayMachineService {
         }
         public IHealthRun LaunchHealth(string version, Action beforeLaunch) {
             ProtectedPath.VerifyDirectory(program);
-            ProtectedPath.VerifyFile(System.IO.Path.Combine(program, identity.ProductName + ".exe"));
+            ProtectedPath.VerifyFile(System.IO.Path.Combine(program, identity.Product + ".exe"));
             ProtectedPath.VerifyFile(System.IO.Path.Combine(program, "GatewayLogin.exe"));
             return SessionHealthRun.Launch(identity, program, version, pin, beforeLaunch);
         }
@@ -208,7 +208,7 @@ namespace Bririvan.GatewayMachineService {
         void VerifyInstallerIdentity(string path, string version) {
             SignedImage.Verify(path, pin);
             var info = FileVersionInfo.GetVersionInfo(path);
-            if (!ArtifactVerifier.SameNumericVersion(info.ProductVersion, version) || info.ProductName != identity.ProductName) throw new InvalidDataException("Wrong machine installer product or version.");
+            if (!ArtifactVerifier.SameNumericVersion(info.ProductVersion, version) || info.ProductName != identity.Product) throw new InvalidDataException("Wrong machine installer product or version.");
         }
     }
 }
