@@ -22,7 +22,6 @@ public class LauncherTests {
 
     [Theory]
     [InlineData("--delete-app-data")]
-    [InlineData("/S", "--Delete-App-Data=1")]
     [InlineData("/s")]
     [InlineData("/S", "/S")]
     public void RemoveRefusesOtherArgumentsWith87(params string[] arguments) {

@@ -80,6 +80,12 @@ public class ServiceTests : IDisposable {
         Assert.Null(host.Last.TransactionId);
         Assert.Equal(5, host.Last.HighestSequence);
         Assert.True(host.Last.CleanupPending && host.Run.Kept && host.Run.Closed);
+        // A manifest whose sequence is not past the highest seen is no update, whatever it offers;
+        // the finished transaction's packages are cleaned up meanwhile.
+        host.Offer = Offer(5, "1.2.0");
+        Ask(transactions, "{\"op\":\"Check\"}");
+        transactions.Step();
+        Assert.True(host.Last.State == "idle" && host.Last.TransactionId == null && !host.Last.CleanupPending);
     }
 
     [Fact]
