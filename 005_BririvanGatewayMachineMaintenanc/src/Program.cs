@@ -14,10 +14,23 @@ namespace Bririvan.GatewayMachineMaintenance
 {
     internal sealed class InstallPaths
     {
-        internal const string ServiceName = "BririvanGatewayUpdate";
-        internal const string DataName = "MasterGateway";
-        internal readonly string ServiceDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Bririvan", ServiceName);
-        internal readonly string DataDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Bririvan", DataName);
+        internal readonly string ServiceName;
+        internal readonly string DataName;
+        internal readonly string ServiceDirectory;
+        internal readonly string DataDirectory;
+
+        /// <summary>
+        /// The names MachineIdentity gives the QA or the stable channel; every path and the task name
+        /// follow from them.
+        /// </summary>
+        internal InstallPaths(bool qa)
+        {
+            ServiceName = qa ? "BririvanGatewayUpdateQA" : "BririvanGatewayUpdate";
+            DataName = qa ? "MasterGatewayQA" : "MasterGateway";
+            ServiceDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Bririvan", ServiceName);
+            DataDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Bririvan", DataName);
+        }
+
         internal string Helper { get { return Path.Combine(ServiceDirectory, "Maintenance.exe"); } }
         internal string Active { get { return Path.Combine(ServiceDirectory, ServiceName + ".exe"); } }
         internal string Task { get { return ServiceName + "-Maintenance"; } }
@@ -35,7 +48,10 @@ namespace Bririvan.GatewayMachineMaintenance
             if (args.Length != 1) return 2;
             string command = args[0];
             if (command != "--register" && command != "--unregister" && command != "--queue" && command != "--recover") return 2;
-            InstallPaths paths = new InstallPaths();
+            // QA only when this is exactly the QA helper path; any other location keeps the stable
+            // paths, which the checks below then refuse.
+            InstallPaths qa = new InstallPaths(true);
+            InstallPaths paths = string.Equals(Assembly.GetExecutingAssembly().Location, qa.Helper, StringComparison.OrdinalIgnoreCase) ? qa : new InstallPaths(false);
             bool administrative = false;
             try
             {
@@ -88,7 +104,7 @@ namespace Bririvan.GatewayMachineMaintenance
                 // A null record means the journal is already applied or restored.
                 if (record == null) return;
                 PreflightFiles(paths);
-                using (WindowsService service = new WindowsService(InstallPaths.ServiceName, paths.Active))
+                using (WindowsService service = new WindowsService(paths.ServiceName, paths.Active))
                 using (MaintenanceSystem system = new MaintenanceSystem(paths, service)) new MaintenanceEngine(system).Run(record);
             }
         }
