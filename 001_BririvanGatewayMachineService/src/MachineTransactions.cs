@@ -178,9 +178,9 @@ namespace Bririvan.GatewayMachineService {
             }
             MaintenanceStatus maintenance = host.Maintenance(current);
             if (maintenance != MaintenanceStatus.Complete) {
-                // A stalled maintenance is recorded as IO_ERROR once, rather than rewriting the
-                // journal on every step.
-                if (maintenance == MaintenanceStatus.Delayed && current.LastError != "IO_ERROR") {
+                // A stalled install's maintenance is recorded as IO_ERROR once, rather than
+                // rewriting the journal on every step; a rollback keeps its original error.
+                if (maintenance == MaintenanceStatus.Delayed && !restoring && current.LastError != "IO_ERROR") {
                     Journal delayed = current.Copy(); delayed.LastError = "IO_ERROR"; Save(delayed);
                 }
                 return;
