@@ -91,7 +91,7 @@ internal static class GatewayRemove
             // Without the Administrators role the launcher restarts itself with "runas" and
             // returns the child's result. If the consent prompt is declined, the Win32Exception
             // with code 1223 is passed through as the exit code.
-            using (WindowsIdentity itok = WindowsIdentity.GetCurrent()) { if (!new WindowsPrincipal(itok).IsInRole(WindowsBuiltInRole.Administrator)) { ProcessStartInfo si = new ProcessStartInfo(identity.Uninstaller, quiet ? "/S" : "") { Verb = "runas", WorkingDirectory = Environment.SystemDirectory, UseShellExecute = true }; bool ex; return Run(si, quiet ? ElevatedLauncherTimeout : -1, out ex); } }
+            using (WindowsIdentity current = WindowsIdentity.GetCurrent()) { if (!new WindowsPrincipal(current).IsInRole(WindowsBuiltInRole.Administrator)) { ProcessStartInfo elevated = new ProcessStartInfo(identity.Uninstaller, quiet ? "/S" : "") { Verb = "runas", WorkingDirectory = Environment.SystemDirectory, UseShellExecute = true }; bool exited; return Run(elevated, quiet ? ElevatedLauncherTimeout : -1, out exited); } }
             // The install folder must match the Rx template exactly, and every ancestor must pass
             // CheckAcl, before the wizard is copied from it.
             MachinePaths.VerifyDirectory(install, MachinePaths.Rx, false); MachinePaths.VerifyFile(identity.UninstallWizard);
@@ -219,7 +219,7 @@ internal static class MachinePaths
         if (!expected.Owner.Equals(actual.Owner) || !expected.Group.Equals(actual.Group) || (actual.ControlFlags & ControlFlags.DiscretionaryAclProtected) == 0 || actual.DiscretionaryAcl == null || actual.DiscretionaryAcl.Count != expected.DiscretionaryAcl.Count) throw new IOException(path + ": unexpected owner, group or protection policy.");
         // ACEs are compared in order, with generic rights expanded, so "FA" in the template equals
         // the specific full-access mask on disk.
-        for (int i = 0; i < expected.DiscretionaryAcl.Count; i++) { CommonAce a = actual.DiscretionaryAcl[i] as CommonAce; CommonAce e = (CommonAce)expected.DiscretionaryAcl[i]; if (a == null || a.AceType != e.AceType || a.AceFlags != e.AceFlags || !a.SecurityIdentifier.Equals(e.SecurityIdentifier) || ExpandGenerics(a.AccessMask) != ExpandGenerics(e.AccessMask)) throw new IOException(path + ": unexpected DACL."); }
+        for (int i = 0; i < expected.DiscretionaryAcl.Count; i++) { CommonAce got = actual.DiscretionaryAcl[i] as CommonAce; CommonAce want = (CommonAce)expected.DiscretionaryAcl[i]; if (got == null || got.AceType != want.AceType || got.AceFlags != want.AceFlags || !got.SecurityIdentifier.Equals(want.SecurityIdentifier) || ExpandGenerics(got.AccessMask) != ExpandGenerics(want.AccessMask)) throw new IOException(path + ": unexpected DACL."); }
     }
     /// <summary>
     /// Maps GENERIC_READ, WRITE, EXECUTE and ALL to their file-specific rights, then clears the
@@ -244,7 +244,7 @@ internal static class MachinePaths
     /// CreateDirectory fails if the path already exists, so a pre-placed folder is never adopted.
     /// </summary>
     private static void CreateExclusive(string path, ref SecurityAttributes security) { if (!CreateDirectory(path, ref security)) throw NativeError(path, "exclusive directory creation"); }
-    internal static void VerifyFile(string path, bool removableShortcut = false) { FileAttributes attrs = File.GetAttributes(path); if ((attrs & (FileAttributes.Directory | FileAttributes.ReparsePoint)) != 0) throw new IOException(path + ": not a regular file."); RawSecurityDescriptor d = new RawSecurityDescriptor(File.GetAccessControl(path, AccessControlSections.Access | AccessControlSections.Owner).GetSecurityDescriptorBinaryForm(), 0); CheckAcl(path, d, false, removableShortcut); }
+    internal static void VerifyFile(string path, bool removableShortcut = false) { FileAttributes attrs = File.GetAttributes(path); if ((attrs & (FileAttributes.Directory | FileAttributes.ReparsePoint)) != 0) throw new IOException(path + ": not a regular file."); RawSecurityDescriptor descriptor = new RawSecurityDescriptor(File.GetAccessControl(path, AccessControlSections.Access | AccessControlSections.Owner).GetSecurityDescriptorBinaryForm(), 0); CheckAcl(path, descriptor, false, removableShortcut); }
     internal static void SetAdministratorOwner(string path)
     {
         SecurityIdentifier admins = new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null);
@@ -335,12 +335,12 @@ internal static class MachinePaths
         SafeFileHandle handle = CreateFile(path, ReadAttributes | ReadData | (delete ? Delete : 0), ShareRead, IntPtr.Zero, OpenExisting, FlagOpenReparse | FlagBackup, IntPtr.Zero);
         // Codes 2 and 3 mean file or path not found; those return null only when missingOkay is
         // set.
-        if (handle.IsInvalid) { int error = Marshal.GetLastWin32Error(); handle.Dispose(); if (missingOkay && (error == 2 || error == 3)) return null; var nat = new System.ComponentModel.Win32Exception(error); throw new IOException(path + ": " + nat.Message, nat); }
+        if (handle.IsInvalid) { int error = Marshal.GetLastWin32Error(); handle.Dispose(); if (missingOkay && (error == 2 || error == 3)) return null; var nativeError = new System.ComponentModel.Win32Exception(error); throw new IOException(path + ": " + nativeError.Message, nativeError); }
         try { int attrs = Attributes(handle, path); if ((attrs & ReparseBit) != 0 || (directory && (attrs & DirectoryBit) == 0)) throw new IOException(path + ": link, junction or unexpected entry type."); return handle; }
         catch { handle.Dispose(); throw; }
     }
     private static int Attributes(SafeFileHandle handle, string path) { FileInfo info; if (!GetFileInformationByHandle(handle, out info)) throw NativeError(path, "file attributes"); return info.Attributes; }
-    private static IOException NativeError(string path, string action) { var nat = new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()); return new IOException(path + ": " + action + ": " + nat.Message, nat); }
+    private static IOException NativeError(string path, string action) { var nativeError = new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error()); return new IOException(path + ": " + action + ": " + nativeError.Message, nativeError); }
     private sealed class RestorePrivilege : IDisposable
     {
         private readonly SafeAccessTokenHandle token;

@@ -23,16 +23,12 @@ internal static class MachineSetup {
   private static readonly Regex VersionPattern = new Regex(
     @"\A[0-9]+\.[0-9]+\.[0-9]+\z");
   private const int InstallDeferred = 22;
-  private const string ProgramAcl =
-    "O:BAG:BAD:P(A;OICI;FA;;;SY)(A;OICI;FA;;;BA)(A;OICI;GRGX;;;BU)";
-  private const string ServiceAcl =
-    "O:SYG:SYD:P(A;OICI;FA;;;SY)(A;OICI;FA;;;BA)";
-  private const string DataAcl =
-    "O:BAG:BAD:P(A;OICI;FA;;;SY)(A;OICI;FA;;;BA)(A;;0x1201bf;;;BU)(A;OICIIO;0x1301bf;;;BU)";
+  private const string ProgramAcl = MachinePaths.Rx;
+  private const string ServiceAcl = MachinePaths.Private;
+  private const string DataAcl = MachinePaths.Calibration;
   private const string LockAcl =
     "O:BAG:BAD:P(A;;FA;;;SY)(A;;FA;;;BA)(A;;GRGX;;;BU)";
-  private const string AutostartKey =
-    @"Software\Microsoft\Windows\CurrentVersion\Run";
+  private const string AutostartKey = MachineIdentity.RunKey;
 
   [DllImport("kernel32.dll", SetLastError = true)]
   private static extern IntPtr OpenProcess(int access, bool inheritHandle,
@@ -150,7 +146,7 @@ internal static class MachineSetup {
   }
 
   private static void PreflightPaths(MachineIdentity id, bool removing) {
-    MachinePaths.VerifyDirectory(@"C:\Bririvan Mastersoftware", null, true);
+    MachinePaths.VerifyDirectory(MachineIdentity.ProgramParent, null, true);
     MachinePaths.VerifyDirectory(id.Program, ProgramAcl, true);
     MachinePaths.VerifyDirectory(id.ProgramFilesRoot, null, true);
     MachinePaths.VerifyDirectory(id.ServiceRoot, ProgramAcl, true);
@@ -173,7 +169,7 @@ internal static class MachineSetup {
   }
 
   private static void EnsurePaths(MachineIdentity id) {
-    foreach (var path in new[] { @"C:\Bririvan Mastersoftware",
+    foreach (var path in new[] { MachineIdentity.ProgramParent,
       id.ProgramFilesRoot, id.CommonData }) {
       if (!MachinePaths.Exists(path)) {
         MachinePaths.EnsureDirectory(path, ProgramAcl);
@@ -264,9 +260,9 @@ internal static class MachineSetup {
   }
 
   private static bool IsGatewayProduct(string name) {
-    return string.Equals(name, "Bririvan Master Gateway",
+    return string.Equals(name, MachineIdentity.StableProduct,
       StringComparison.OrdinalIgnoreCase) ||
-      string.Equals(name, "Bririvan Master Gateway Update Test",
+      string.Equals(name, MachineIdentity.QaProduct,
         StringComparison.OrdinalIgnoreCase);
   }
 
@@ -399,11 +395,11 @@ internal static class MachineSetup {
       // Check every fixed payload item before changing machine state.
       foreach (var file in new[] { "app.zip", "GatewayLogin.exe",
         "GatewayRemove.exe", "GatewayRemoveWizard.exe", id.Service + ".exe" }) {
-        if (!System.IO.File.Exists(Path.Combine(Payload, file))) {
+        if (!File.Exists(Path.Combine(Payload, file))) {
           throw new IOException("Missing installer payload: " + file);
         }
       }
-      if (!internalMode && !System.IO.File.Exists(Path.Combine(
+      if (!internalMode && !File.Exists(Path.Combine(
         Payload, "Maintenance.exe"))) {
         throw new IOException("Missing installer payload: Maintenance.exe");
       }
@@ -593,7 +589,7 @@ internal static class MachineSetup {
         }
         foreach (var file in new[] { "GatewayLogin.exe",
           "GatewayRemove.exe", "GatewayRemoveWizard.exe" }) {
-          System.IO.File.Copy(Path.Combine(Payload, file),
+          File.Copy(Path.Combine(Payload, file),
             Path.Combine(staged, file));
         }
         // Remove the legacy inner launcher identity before arbitrary file ACLs.
@@ -623,7 +619,7 @@ internal static class MachineSetup {
       var temp = destination + "." + Guid.NewGuid().ToString("N") + ".repair";
       try {
         CopyPayload(file, temp);
-        System.IO.File.Replace(temp, destination, null);
+        File.Replace(temp, destination, null);
       } finally {
         MachinePaths.RemoveFile(temp);
       }
@@ -631,7 +627,7 @@ internal static class MachineSetup {
       // Any existing destination is removed because File.Copy without overwrite fails if the
       // target already exists.
       MachinePaths.RemoveFile(destination);
-      System.IO.File.Copy(Path.Combine(Payload, file), destination);
+      File.Copy(Path.Combine(Payload, file), destination);
       MachinePaths.SetAdministratorOwner(destination);
       MachinePaths.VerifyFile(destination, false);
     }

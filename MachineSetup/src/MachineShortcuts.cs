@@ -34,7 +34,7 @@ internal static class MachineShortcuts
         if (!first) { Repair(id, Link(Menu, id), scratch); Repair(id, Link(Desktop, id), scratch); return; }
         // Parents are held while the folder is checked and created so the path cannot be swapped
         // between the check and the creation.
-        using (MachinePaths.HoldParents(Menu)) if (!MachinePaths.Exists(Menu)) MachinePaths.CreateProtectedDirectory(Menu, "O:BAG:BAD:P(A;OICI;FA;;;SY)(A;OICI;FA;;;BA)(A;OICI;GRGX;;;BU)");
+        using (MachinePaths.HoldParents(Menu)) if (!MachinePaths.Exists(Menu)) MachinePaths.CreateProtectedDirectory(Menu, MachinePaths.Rx);
         string temporary = Path.Combine(scratch, "Gateway.lnk");
         dynamic shell = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("72C24DD5-D70A-438B-8A42-98424B88AFB8")));
         try

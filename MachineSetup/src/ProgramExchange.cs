@@ -166,7 +166,7 @@ internal static class MachinePaths {
             var attributes = new SecurityAttributes { Length = Marshal.SizeOf(typeof(SecurityAttributes)), Descriptor = pin.AddrOfPinnedObject() };
             // The Private template names SYSTEM as owner, which a process can only assign with the
             // restore privilege enabled.
-            if (template == MachinePaths.Private) {
+            if (template == Private) {
                 using (new RestorePrivilege()) CreateExclusive(path, ref attributes);
             } else CreateExclusive(path, ref attributes);
         }
@@ -426,7 +426,7 @@ internal sealed class ProgramExchange {
     }
     void Warn(string operation, string path, Exception error) {
         string message = "Warning: " + operation + " left " + path + ": " + error.Message;
-        Write(message); System.Console.WriteLine(message);
+        Write(message); Console.WriteLine(message);
     }
     void Retry(string operation, string source, string target, Action perform) {
         int wait = 100;

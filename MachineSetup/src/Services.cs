@@ -35,12 +35,12 @@ internal static class Services {
 		}
 	}
 	internal static bool IsRunning(MachineIdentity id) {
-		using (ServiceController controller = new ServiceController(id.Service)) { ServiceControllerStatus s = controller.Status; return s == ServiceControllerStatus.Running || s == ServiceControllerStatus.StartPending; }
+		using (ServiceController controller = new ServiceController(id.Service)) { ServiceControllerStatus status = controller.Status; return status == ServiceControllerStatus.Running || status == ServiceControllerStatus.StartPending; }
 	}
 	internal static void Start(MachineIdentity id) {
 		using (ServiceController controller = new ServiceController(id.Service)) { controller.Start(); controller.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(30)); }
 	}
-	internal static void RunSc(string arguments) { string s = Environment.SystemDirectory; Run(Path.Combine(s, "sc.exe"), arguments, s); }
+	internal static void RunSc(string arguments) { string system = Environment.SystemDirectory; Run(Path.Combine(system, "sc.exe"), arguments, system); }
 	internal static void Run(string path, string arguments, string workDir) {
 		ProcessStartInfo info = new ProcessStartInfo(path, arguments); info.UseShellExecute = false; info.WorkingDirectory = workDir; info.CreateNoWindow = true;
 		using (Process process = Process.Start(info)) {
