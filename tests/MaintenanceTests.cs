@@ -10,7 +10,7 @@ using Xunit;
 public class MaintenanceTests : IDisposable {
     static readonly string Previous = new string('1', 64), Candidate = new string('2', 64);
 
-    sealed class System : IMaintenanceSystem {
+    sealed class RecordingSystem : IMaintenanceSystem {
         internal string Active = Previous;
         internal readonly Queue<bool> Starts = new Queue<bool>();
         internal readonly List<string> Calls = new List<string>(), Phases = new List<string>();
@@ -29,7 +29,7 @@ public class MaintenanceTests : IDisposable {
 
     [Fact]
     public void CandidateIsAppliedWhenItStarts() {
-        var system = new System(); system.Starts.Enqueue(true);
+        var system = new RecordingSystem(); system.Starts.Enqueue(true);
         new MaintenanceEngine(system).Run(Record("pending"));
         Assert.Equal(new[] { "check candidate", "save", "stop False", "install", "start" }, system.Calls);
         Assert.Equal(new[] { "switching", "applied" }, system.Phases);
@@ -37,7 +37,7 @@ public class MaintenanceTests : IDisposable {
 
     [Fact]
     public void FailedCandidateStartRestoresThePrevious() {
-        var system = new System(); system.Starts.Enqueue(false); system.Starts.Enqueue(true);
+        var system = new RecordingSystem(); system.Starts.Enqueue(false); system.Starts.Enqueue(true);
         new MaintenanceEngine(system).Run(Record("pending"));
         Assert.Equal(new[] { "switching", "restoring", "restored" }, system.Phases);
         Assert.Equal(Previous, system.Active);
@@ -46,7 +46,7 @@ public class MaintenanceTests : IDisposable {
 
     [Fact]
     public void InterruptedSwitchWithTheCandidateActiveRollsBack() {
-        var system = new System { Active = Candidate }; system.Starts.Enqueue(true);
+        var system = new RecordingSystem { Active = Candidate }; system.Starts.Enqueue(true);
         new MaintenanceEngine(system).Run(Record("switching"));
         Assert.Equal(new[] { "check previous", "stop True", "restore", "start" }, system.Calls);
         Assert.Equal(new[] { "restoring", "restored" }, system.Phases);
@@ -54,7 +54,7 @@ public class MaintenanceTests : IDisposable {
 
     [Fact]
     public void RestoreWhoseStartFailsStaysRestoring() {
-        var system = new System(); system.Starts.Enqueue(false);
+        var system = new RecordingSystem(); system.Starts.Enqueue(false);
         var record = Record("restoring");
         Assert.Throws<IOException>(() => new MaintenanceEngine(system).Run(record));
         Assert.Equal("restoring", record.Phase);
@@ -63,7 +63,7 @@ public class MaintenanceTests : IDisposable {
 
     [Fact]
     public void ImageMatchingNeitherHashIsRefused() {
-        var system = new System { Active = new string('3', 64) };
+        var system = new RecordingSystem { Active = new string('3', 64) };
         Assert.Throws<InvalidDataException>(() => new MaintenanceEngine(system).Run(Record("pending")));
         Assert.Empty(system.Calls);
     }

@@ -53,8 +53,7 @@ namespace Bririvan.GatewayMachineMaintenance
                 throw new InvalidDataException("Unexpected maintenance journal schema.");
             }
 
-            MaintenanceRecord record;
-            record = new MaintenanceRecord
+            MaintenanceRecord record = new MaintenanceRecord
             {
                 Schema = 1,
                 TransactionId = Value(root, "transactionId", "string"),
@@ -64,8 +63,8 @@ namespace Bririvan.GatewayMachineMaintenance
                 CandidateSha256 = Value(root, "candidateSha256", "string")
             };
 
-            Guid ignored;
-            if (!Guid.TryParseExact(record.TransactionId, "D", out ignored) || ignored == Guid.Empty
+            Guid transactionId;
+            if (!Guid.TryParseExact(record.TransactionId, "D", out transactionId) || transactionId == Guid.Empty
                 || !Regex.IsMatch(record.State, StatePattern)
                 || !Regex.IsMatch(record.Phase, PhasePattern)
                 || !Regex.IsMatch(record.PreviousSha256, HashPattern)
@@ -113,8 +112,7 @@ namespace Bririvan.GatewayMachineMaintenance
         private static XmlElement ReadObject(string path)
         {
             ProtectedFiles.RequireFile(path);
-            XmlDictionaryReaderQuotas quotas;
-            quotas = new XmlDictionaryReaderQuotas
+            XmlDictionaryReaderQuotas quotas = new XmlDictionaryReaderQuotas
             {
                 MaxDepth = 16,
                 MaxStringContentLength = 8192

@@ -237,7 +237,7 @@ namespace Bririvan.GatewayMachineMaintenance
             if (!Trusted(security.Owner) || security.DiscretionaryAcl == null) throw new InvalidDataException("Untrusted owner or missing DACL: " + path);
             // Ancestor directories are only checked for the rights that would let someone rename
             // or replace a child; the protected item itself is checked for write rights as well.
-            int denied = ancestor ? ReplaceRights : 0x000d0156;
+            int forbidden = ancestor ? ReplaceRights : 0x000d0156;
             Dictionary<SecurityIdentifier, int> denies = new Dictionary<SecurityIdentifier, int>();
             SecurityIdentifier everyone = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
             foreach (GenericAce generic in security.DiscretionaryAcl)
@@ -254,7 +254,7 @@ namespace Bririvan.GatewayMachineMaintenance
                 // still fail because the new files it creates would inherit that access.
                 if ((generic.AceFlags & AceFlags.InheritOnly) != 0)
                 {
-                    if (!ancestor && ace.AceQualifier == AceQualifier.AccessAllowed && (mask & denied) != 0) throw new InvalidDataException("A non-administrative identity can inherit write access on a protected path: " + path);
+                    if (!ancestor && ace.AceQualifier == AceQualifier.AccessAllowed && (mask & forbidden) != 0) throw new InvalidDataException("A non-administrative identity can inherit write access on a protected path: " + path);
                     continue;
                 }
                 int blocked;
@@ -269,7 +269,7 @@ namespace Bririvan.GatewayMachineMaintenance
                     // Allowed rights fail unless an earlier deny for the same SID or for Everyone
                     // covers them; ACL order matters, so a deny placed after the allow does not
                     // help.
-                    if ((mask & denied & ~(globallyBlocked | blocked)) != 0) throw new InvalidDataException("A non-administrative identity can modify or replace a protected path: " + path);
+                    if ((mask & forbidden & ~(globallyBlocked | blocked)) != 0) throw new InvalidDataException("A non-administrative identity can modify or replace a protected path: " + path);
                 }
             }
         }
@@ -318,7 +318,7 @@ namespace Bririvan.GatewayMachineMaintenance
             // Opens with read plus DELETE access and only FILE_SHARE_READ so no one can write,
             // rename or delete the image while it is held; the last flag opens a reparse point
             // itself instead of following it.
-            SafeFileHandle handle = CreateFile(path, unchecked((uint)(0x80000000 | 0x00010000)), 1, IntPtr.Zero, 3, 0x00200000, IntPtr.Zero);
+            SafeFileHandle handle = CreateFile(path, 0x80000000 | 0x00010000, 1, IntPtr.Zero, 3, 0x00200000, IntPtr.Zero);
             if (handle.IsInvalid) { Win32Exception error = new Win32Exception(Marshal.GetLastWin32Error(), "Unable to lock service image: " + path); handle.Dispose(); throw error; }
             FileStream stream = null;
             try
@@ -328,7 +328,7 @@ namespace Bririvan.GatewayMachineMaintenance
                 // Rejects directories and reparse points and any file with more than one hard
                 // link, since another name for the same data could be changed from outside the
                 // protected directory.
-                if (((int)information.Attributes & 0x410) != 0 || information.Links != 1) throw new InvalidDataException("Expected a regular service image with one name: " + path);
+                if ((information.Attributes & 0x410) != 0 || information.Links != 1) throw new InvalidDataException("Expected a regular service image with one name: " + path);
                 stream = new FileStream(handle, FileAccess.Read);
                 if (verifyAcl) VerifyAcl(Descriptor(stream.GetAccessControl()), false, path);
                 if (Hash(stream) != expected) throw new InvalidDataException("SHA-256 does not match the authorized service image: " + path);
@@ -364,12 +364,12 @@ namespace Bririvan.GatewayMachineMaintenance
             // A leftover temporary file from an interrupted run is removed first because CreateNew
             // below fails if one exists.
             if (Exists(temporary, false)) File.Delete(temporary);
-            string owner = "D:P(A;;FA;;;SY)(A;;FA;;;BA)";
+            string access = "D:P(A;;FA;;;SY)(A;;FA;;;BA)";
             // Builtin Users get read and execute on the copy, needed when the file is a service
             // image that the service account must run.
-            if (executableByUsers) owner += "(A;;0x1200a9;;;BU)";
+            if (executableByUsers) access += "(A;;0x1200a9;;;BU)";
             FileSecurity security = new FileSecurity();
-            security.SetSecurityDescriptorSddlForm(owner, AccessControlSections.Access);
+            security.SetSecurityDescriptorSddlForm(access, AccessControlSections.Access);
             using (FileStream stream = new FileStream(temporary, FileMode.CreateNew, FileSystemRights.Write, FileShare.None, 4096, FileOptions.WriteThrough, security))
             {
                 write(stream);
@@ -399,7 +399,7 @@ namespace Bririvan.GatewayMachineMaintenance
                 byte[] name = Encoding.Unicode.GetBytes(destination + "\0");
                 // Twenty header bytes plus the UTF-16 name with its null; the checked add throws
                 // on overflow instead of allocating a short buffer.
-                int size = checked(20 + unchecked(name.Length));
+                int size = checked(20 + name.Length);
                 IntPtr information = Marshal.AllocHGlobal(size);
                 try
                 {
@@ -411,7 +411,7 @@ namespace Bririvan.GatewayMachineMaintenance
                     // FileNameLength counts bytes without the terminator, so the two bytes of the
                     // appended UTF-16 null are subtracted; for "C:\a.exe" the name is 18 bytes and
                     // the length written is 16.
-                    Marshal.WriteInt32(information, 16, checked(unchecked(name.Length) - 2));
+                    Marshal.WriteInt32(information, 16, checked(name.Length - 2));
                     Marshal.Copy(name, 0, IntPtr.Add(information, 20), name.Length);
                     // Renaming through the already-verified handle moves exactly the bytes that
                     // were hashed, so a swap of the path between check and replace cannot change

@@ -27,7 +27,7 @@ namespace Bririvan.GatewayMachineMaintenance {
             definition.Principal.LogonType = ServiceAccount;
             definition.Settings.Compatibility = 2;
             // A trigger arriving while an instance runs is queued rather than started in parallel.
-            definition.Settings.MultipleInstances = 1;
+            definition.Settings.MultipleInstances = QueueInstances;
             // Each run is capped at ten minutes and retried up to three times, one minute apart.
             definition.Settings.DisallowStartIfOnBatteries=false; definition.Settings.StopIfGoingOnBatteries = false; definition.Settings.ExecutionTimeLimit = "PT10M"; definition.Settings.RestartInterval="PT1M"; definition.Settings.RestartCount = 3;
             definition.Triggers.Create(BootTrigger); var action = definition.Actions.Create(ExecAction); action.Path = paths.Helper; action.Arguments = "--recover"; action.WorkingDirectory = paths.ServiceDirectory;
@@ -40,7 +40,7 @@ namespace Bririvan.GatewayMachineMaintenance {
             if ((int)definition.Actions.Count != 1 || (int)definition.Principal.LogonType != ServiceAccount) throw new InvalidDataException("The recovery task has an unexpected definition.");
             dynamic action = definition.Actions.Item(1); if (!string.Equals((string)action.Path, paths.Helper, StringComparison.OrdinalIgnoreCase) || (string)action.Arguments != "--recover") throw new InvalidDataException("The recovery task has an unexpected command.");
             // A null run object is treated as the scheduler refusing the request.
-            dynamic run = task.Run(null); if (run == null) throw new System.IO.IOException("The scheduler did not accept the maintenance run.");
+            dynamic run = task.Run(null); if (run == null) throw new IOException("The scheduler did not accept the maintenance run.");
         }
         internal static void Unregister(InstallPaths paths) {
             dynamic scheduler = Connect();

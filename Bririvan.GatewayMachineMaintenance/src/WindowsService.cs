@@ -16,6 +16,7 @@ namespace Bririvan.GatewayMachineMaintenance
     internal sealed class WindowsService : IDisposable
     {
         private const uint Stopped = 1, Running = 4, StopPending = 3, StartPending = 2;
+        private const uint StopControl = 1;
         private readonly IntPtr service;
         private readonly string executable;
         private readonly TimeSpan timeout=TimeSpan.FromSeconds(30);
@@ -66,7 +67,7 @@ namespace Bririvan.GatewayMachineMaintenance
             StopCore(failedCandidate,
                 () => Query(),
                 wait => WaitWhile(wait),
-                () => ControlService(service,Stopped,out ServiceStatus unused) ? 0 : Marshal.GetLastWin32Error(),
+                () => ControlService(service,StopControl,out ServiceStatus unused) ? 0 : Marshal.GetLastWin32Error(),
                 expected => TerminateCandidate(expected));
         }
         /// <summary>
@@ -120,7 +121,7 @@ namespace Bririvan.GatewayMachineMaintenance
                 // Process exit and the SCM marking the service Stopped are separate, so both are
                 // awaited within the timeout.
                 Stopwatch watch=Stopwatch.StartNew();
-                while(Query().State!=Stopped && watch.Elapsed<timeout)System.Threading.Thread.Sleep(100);
+                while(Query().State!=Stopped && watch.Elapsed<timeout)Thread.Sleep(100);
                 if(Query().State!=Stopped)throw new IOException("SCM did not report the failed candidate stopped.");
             } finally { CloseHandle(process); }
         }
