@@ -27,20 +27,20 @@ namespace Bririvan.GatewayMachineService {
 
             // Fixed install root; InstalledVersion accepts a registry entry only when its
             // InstallDir equals this path.
-            program = @"C:\Bririvan Mastersoftware\" + identity.Product;
-            service = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Bririvan", identity.Service);
-            string runtime = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Bririvan");
-            string data = System.IO.Path.Combine(runtime, identity.DataName);
-            update = System.IO.Path.Combine(data, "Update");
-            device = System.IO.Path.Combine(runtime, "GatewaySession", "Device.lock");
-            string journals = System.IO.Path.Combine(data, "Journal");
-            string logs = System.IO.Path.Combine(data, "ServiceLogs");
+            program = identity.Program;
+            service = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Bririvan", identity.Service);
+            string runtime = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Bririvan");
+            string data = Path.Combine(runtime, identity.DataName);
+            update = Path.Combine(data, "Update");
+            device = Path.Combine(runtime, "GatewaySession", "Device.lock");
+            string journals = Path.Combine(data, "Journal");
+            string logs = Path.Combine(data, "ServiceLogs");
             // Every working directory is checked before the service uses any path beneath it.
-            foreach (string directory in new[] { service, update, journals, logs, System.IO.Path.GetDirectoryName(device) }) ProtectedPath.VerifyDirectory(directory);
+            foreach (string directory in new[] { service, update, journals, logs, Path.GetDirectoryName(device) }) ProtectedPath.VerifyDirectory(directory);
             ProtectedPath.VerifyFile(device);
-            JournalPath = System.IO.Path.Combine(journals, "transaction.json");
-            maintenancePath = System.IO.Path.Combine(journals, "service-maintenance.json");
-            log = new DurableJournal(System.IO.Path.Combine(logs, "service.log"));
+            JournalPath = Path.Combine(journals, "transaction.json");
+            maintenancePath = Path.Combine(journals, "service-maintenance.json");
+            log = new DurableJournal(Path.Combine(logs, "service.log"));
         }
         internal Journal Read() { ProtectedPath.VerifyFile(JournalPath); return Journal.Load(JournalPath); }
         internal void Seed(string version) {
@@ -49,7 +49,7 @@ namespace Bririvan.GatewayMachineService {
             // An existing journal is only repaired, never overwritten by a new seed.
             if (File.Exists(JournalPath)) { SeedExisting(Read(), version, VerifyBaseline, Save); return; }
             string file = Package.FileName(version);
-            string path = System.IO.Path.Combine(update, file);
+            string path = Path.Combine(update, file);
             ProtectedPath.VerifyFile(path);
             using (var stream = File.OpenRead(path)) {
                 // The stream is opened before the identity check and stays open until the seed is
@@ -96,10 +96,10 @@ namespace Bririvan.GatewayMachineService {
             }
         }
         public Manifest Fetch() { return feed.Read(); }
-        public void VerifyBaseline(Package package) { using (VerifyInstaller(package, System.IO.Path.Combine(update, package.File))) { } }
+        public void VerifyBaseline(Package package) { using (VerifyInstaller(package, Path.Combine(update, package.File))) { } }
         public void Stage(Package package) {
             package.Validate();
-            string final = System.IO.Path.Combine(update, package.File);
+            string final = Path.Combine(update, package.File);
             if (File.Exists(final)) {
                 // A staged file that fails verification is deleted and downloaded again; a valid
                 // one is reused.
@@ -117,7 +117,7 @@ namespace Bririvan.GatewayMachineService {
         internal static void RemoveObsoletePackages(string directory, Package baseline) {
             baseline.Validate();
             foreach (string path in Directory.EnumerateFiles(directory)) {
-                string fileName = System.IO.Path.GetFileName(path);
+                string fileName = Path.GetFileName(path);
                 // Reparse points are skipped so deletion never follows a link out of the update
                 // folder.
                 if (Package.IsStagedFileName(fileName) && !fileName.Equals(baseline.File, StringComparison.OrdinalIgnoreCase) && (File.GetAttributes(path) & FileAttributes.ReparsePoint) == 0) File.Delete(path);
@@ -128,7 +128,7 @@ namespace Bririvan.GatewayMachineService {
             catch (IOException error) { if ((error.HResult & 0xffff) == 32) return null; throw; }
         }
         public void Install(Package package, string transactionId, bool rollback) {
-            package.Validate(); string path = System.IO.Path.Combine(update, package.File);
+            package.Validate(); string path = Path.Combine(update, package.File);
             string suffix = rollback ? "rollback" : "update", arguments = rollback ? "/S /MACHINEROLLBACK" : "/S /MACHINEUPDATE";
             using (var installer = VerifyInstaller(package, path))
             using (var launch = JobProcessGroup.Launch(path, arguments, @"Local\" + identity.Service + "-" + transactionId + "-" + suffix, true, true)) {
@@ -142,7 +142,7 @@ namespace Bririvan.GatewayMachineService {
             }
         }
         public MaintenanceStatus Maintenance(Journal journal) {
-            string installed = System.IO.Path.Combine(service, identity.Service + ".exe"), replacement = installed + ".next";
+            string installed = Path.Combine(service, identity.Service + ".exe"), replacement = installed + ".next";
             MaintenanceRecord record = null;
             if (File.Exists(maintenancePath)) {
                 ProtectedPath.VerifyFile(maintenancePath);
@@ -161,7 +161,7 @@ namespace Bririvan.GatewayMachineService {
                 // An identical replacement needs no maintenance.
                 if (Package.SameHash(previous, candidate)) return MaintenanceStatus.Complete;
                 record = new MaintenanceRecord { TransactionId = journal.TransactionId, State = journal.State, Previous = previous, Candidate = candidate, Phase = "pending" };
-                Bririvan.GatewayUpdateGuardian.JsonFiles.WriteAtomic(maintenancePath, record);
+                JsonFiles.WriteAtomic(maintenancePath, record);
             }
             if (record.Phase == "restored") throw new IOException("Maintenance restored the previous service binary.");
             if (record.Phase == "applied") {
@@ -178,7 +178,7 @@ namespace Bririvan.GatewayMachineService {
             return DateTime.UtcNow - File.GetLastWriteTimeUtc(maintenancePath) > TimeSpan.FromMinutes(5) ? MaintenanceStatus.Delayed : MaintenanceStatus.Pending;
         }
         void QueueMaintenance() {
-            string maintenance = System.IO.Path.Combine(service, "Maintenance.exe"); ProtectedPath.VerifyFile(maintenance);
+            string maintenance = Path.Combine(service, "Maintenance.exe"); ProtectedPath.VerifyFile(maintenance);
             // Keeping the file open during signature verification and start protects the checked
             // image from replacement.
             using (var opened = File.OpenRead(maintenance)) {
@@ -191,11 +191,11 @@ namespace Bririvan.GatewayMachineService {
         }
         public IHealthRun LaunchHealth(string version, Action beforeLaunch) {
             ProtectedPath.VerifyDirectory(program);
-            ProtectedPath.VerifyFile(System.IO.Path.Combine(program, identity.Product + ".exe"));
-            ProtectedPath.VerifyFile(System.IO.Path.Combine(program, "GatewayLogin.exe"));
+            ProtectedPath.VerifyFile(Path.Combine(program, identity.Product + ".exe"));
+            ProtectedPath.VerifyFile(Path.Combine(program, "GatewayLogin.exe"));
             return SessionHealthRun.Launch(identity, program, version, pin, beforeLaunch);
         }
-        public void Save(Journal journal) { Bririvan.GatewayUpdateGuardian.JsonFiles.WriteAtomic(JournalPath, journal); }
+        public void Save(Journal journal) { JsonFiles.WriteAtomic(JournalPath, journal); }
         public void Report(string state, string code, Exception error) { log.Append(state, code + "-" + error.GetType().Name + "-" + error.HResult.ToString("x8"), code == "INSTALL_DEFERRED" ? program + ".previous" : null); }
         FileStream VerifyInstaller(Package package, string path) {
             ProtectedPath.VerifyFile(path);
