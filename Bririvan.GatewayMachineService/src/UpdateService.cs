@@ -84,13 +84,13 @@ namespace Bririvan.GatewayMachineService {
                 if (read == 0 || request.Length + read > 65536) throw new InvalidDataException("Incomplete or oversized pipe request.");
                 request.Write(buffer, 0, read);
             } while (!server.IsMessageComplete);
-            uint id;
-            if (!GetNamedPipeClientProcessId(server.SafePipeHandle, out id)) throw new Win32Exception();
+            uint processId;
+            if (!GetNamedPipeClientProcessId(server.SafePipeHandle, out processId)) throw new Win32Exception();
             // The pipe reports the client's user only after the request has been read.
             string sid = null;
             server.RunAsClient(() => { using (var user = WindowsIdentity.GetCurrent(true)) sid = user.User.Value; });
             string answer;
-            using (var client = new ClientProcess(Process.GetProcessById((int)id), sid)) answer = Answer(transactions, Encoding.UTF8.GetString(request.ToArray()), client);
+            using (var client = new ClientProcess(Process.GetProcessById((int)processId), sid)) answer = Answer(transactions, Encoding.UTF8.GetString(request.ToArray()), client);
             byte[] bytes = Encoding.UTF8.GetBytes(answer);
             server.Write(bytes, 0, bytes.Length);
             server.WaitForPipeDrain();

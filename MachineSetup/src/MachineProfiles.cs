@@ -156,8 +156,8 @@ internal static class MachineProfiles
             using (RegistryKey software = OpenChild(hive, "Software", false, view))
             using (RegistryKey vendor = software == null ? null : OpenChild(software, "Microsoft", false, view))
             using (RegistryKey windows = vendor == null ? null : OpenChild(vendor, "Windows", false, view))
-            using (RegistryKey nt = windows == null ? null : OpenChild(windows, "CurrentVersion", false, view))
-            using (RegistryKey uninstall = nt == null ? null : OpenChild(nt, "Uninstall", false, view)) {
+            using (RegistryKey currentVersion = windows == null ? null : OpenChild(windows, "CurrentVersion", false, view))
+            using (RegistryKey uninstall = currentVersion == null ? null : OpenChild(currentVersion, "Uninstall", false, view)) {
                 if (uninstall == null) continue;
                 foreach (string key in uninstall.GetSubKeyNames())
                     using (RegistryKey child = OpenChild(uninstall, key, false, view)) {

@@ -404,11 +404,11 @@ internal static class MachineSetup {
         throw new IOException("Missing installer payload: Maintenance.exe");
       }
       var previousVersion = InstalledVersion(machine, id);
-      var journal = internalMode ? ReadJournal(id)["source"] as
+      var journalSource = internalMode ? ReadJournal(id)["source"] as
         Dictionary<string, object> : null;
       // Hashes are taken only when the journal source version equals the registered version, so a
       // deferral can never be reported for a program that does not belong to that source.
-      var previousHashes = journal != null && Equals(journal["version"],
+      var previousHashes = journalSource != null && Equals(journalSource["version"],
         previousVersion) ? ProgramHashes(id) : null;
       return InstallWithServiceRecovery(() => {
         try {
@@ -677,7 +677,7 @@ internal static class MachineSetup {
     RequireIdle(id, true);
     // The session folder is removed only when the product registration of the other channel is
     // absent. The identity is built with the inverted stable flag to look it up.
-    var userShortcuts = InstalledVersion(machine,
+    var removeSession = InstalledVersion(machine,
       new MachineIdentity(id.Channel == "stable")) == null;
     var failures = new List<string>();
     using (MachinePaths.Exists(id.Lock) ? new FileStream(id.Lock,
@@ -733,7 +733,7 @@ internal static class MachineSetup {
     }
     // The session folder is removed after the lock is released, without an ACL check, and any
     // failure is only collected.
-    if (userShortcuts) {
+    if (removeSession) {
       RemoveDataFolder(id.Session, failures);
     }
     if (failures.Count > 0) Console.WriteLine(string.Join(Environment.NewLine, failures));

@@ -9,14 +9,14 @@ internal static class MachineShortcuts
         dynamic shell = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("9BA05972-F6A8-11CF-A442-00A0C90A8F39")));
         try
         {
-            int hidden;
+            int window;
             object desktop = 0;
             object missing = Type.Missing;
-            // Asks the shell windows collection for the desktop window (class 8) by handle; hidden
+            // Asks the shell windows collection for the desktop window (class 8) by handle; window
             // receives that window's handle, and zero means no interactive desktop shell is
             // running.
-            dynamic found = shell.FindWindowSW(ref desktop, ref missing, 8, out hidden, 1);
-            if (found == null || hidden == 0) throw new IOException("The interactive Windows desktop is unavailable.");
+            dynamic found = shell.FindWindowSW(ref desktop, ref missing, 8, out window, 1);
+            if (found == null || window == 0) throw new IOException("The interactive Windows desktop is unavailable.");
             // ShellExecute runs inside the desktop shell's process, so the launcher starts under
             // the signed-in user's token rather than this elevated installer's.
             try { found.Document.Application.ShellExecute(launcher, "--setup-start", directory, "open", 1); }
